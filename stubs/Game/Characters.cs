@@ -253,7 +253,7 @@ public class Humanoid : Character
             item.m_dropPrefab = prefab;
             m_inventory.AddItem(item);
         }
-        if (!IsPlayer() && m_rightItem == null) m_rightItem = m_inventory.GetAllItems().FirstOrDefault(i => i.m_shared.m_attack != null);
+        if (!IsPlayer() && m_rightItem == null) m_rightItem = m_inventory.GetAllItems().FirstOrDefault(i => !string.IsNullOrEmpty(i.m_shared.m_attack?.m_attackAnimation));
     }
 
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
@@ -270,7 +270,7 @@ public class Humanoid : Character
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         if (InAttack() || IsDead() || weapon == null) return false;
         Attack attack = (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack)?.Clone();
-        if (attack == null || attack.m_attackType == Attack.AttackType.None) return false;
+        if (attack == null || string.IsNullOrEmpty(attack.m_attackAnimation)) return false;
         attack.SetTarget(target);
         if (!attack.Start(this, GetComponent<Rigidbody>(), GetComponent<ZSyncAnimation>(), null, null, weapon)) return false;
         m_currentAttack = attack;

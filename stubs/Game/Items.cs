@@ -25,8 +25,8 @@ public class ItemDrop : MonoBehaviour
         {
             public string m_name = "";
             public Skills.SkillType m_skillType;
-            public Attack m_attack;
-            public Attack m_secondaryAttack;
+            public Attack m_attack = new Attack();
+            public Attack m_secondaryAttack = new Attack();
             public HitData.DamageTypes m_damages, m_damagesPerLevel;
             public float m_attackForce, m_backstabBonus = 1f, m_attackStatusEffectChance = 1f, m_aiAttackInterval = 2f;
             public StatusEffect m_attackStatusEffect, m_equipStatusEffect, m_setStatusEffect;

@@ -203,6 +203,8 @@ namespace UnityEngine
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
         internal static IEnumerable<GameObject> AllGameObjects() => gameObjects.Where(go => !go.destroyed).ToArray();
+        /// <summary>Host-facing: the objects at the top of the scene.</summary>
+        public static GameObject[] AllRootObjects() => gameObjects.Where(go => !go.destroyed && go.transform.parent == null).ToArray();
         internal static void Register(GameObject go) => gameObjects.Add(go);
 
         internal static void Attach(GameObject go, Component component)
