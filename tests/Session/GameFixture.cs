@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using TrollCompanion.Example;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TrollCompanion.Tests
+{
+    /// <summary>One host-mode session of the example host, shared by the tests that run the plug-in.</summary>
+    public sealed class GameFixture : IDisposable
+    {
+        private readonly StringWriter output = new StringWriter();
+        public Session Session { get; private set; }
+
+        public GameFixture()
+        {
+            Console.SetOut(TextWriter.Synchronized(output));
+            Session = Start(Path.Combine(Path.GetTempPath(), "trollcompanion-tests-" + Guid.NewGuid().ToString("N")));
+        }
+
+        public string Output => output.ToString();
+        public void ClearOutput() => output.GetStringBuilder().Clear();
+
+        public Session Start(string directory)
+        {
+            Session = new Session(directory);
+            Session.Start();
+            Session.Step(1f);
+            return Session;
+        }
+
+        /// <summary>Runs the game while the real clock advances, for the parts that read it.</summary>
+        public void WaitReal(float seconds)
+        {
+            for (int frame = 0; frame < seconds * 50; frame++) { Session.Step(0.02f); Thread.Sleep(20); }
+        }
+
+        /// <summary>Recalls every companion and waits until their slots can be summoned again.</summary>
+        public void RecallAll()
+        {
+            Session.Step(1f);
+            Session.Run("press Mouse2");
+            Session.Step(2f);
+        }
+
+        public void Summon(float x, float z)
+        {
+            Session.Run($"aim {x} 32 {z}");
+            Session.Run("attack");
+            Session.Step(4f);
+        }
+
+        public void Dispose() => Session.Stop();
+    }
+
+    [CollectionDefinition("Game")]
+    public sealed class GameCollection : ICollectionFixture<GameFixture> { }
+}
