@@ -23,7 +23,7 @@ public class CompanionHealthTests
     [Theory]
     [InlineData(0f, 0)]
     [InlineData(1200f, -1)]
-    [InlineData(-1f, -1)]
+    [InlineData(-1f, 0)]
     public void CalculateRefusesMixedBasis(float oldMax, int oldStars)
     {
         Assert.Throws<ArgumentException>(() => CompanionHealth.Calculate(100f, oldMax, oldStars, 1200f, 1f, 0));

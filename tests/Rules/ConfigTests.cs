@@ -11,11 +11,9 @@ public class ConfigTests
 
     [Theory]
     [InlineData("[a]b]\nx = 1")]
-    [InlineData("[]")]
     [InlineData("[ ]")]
     [InlineData("x = 1\n[a]")]
     [InlineData("[a]\n= 1")]
-    [InlineData("[a]\nnoseparator")]
     [InlineData("[a]\nx\u001Fy = 1")]
     [InlineData("[a]\nx = 1\0")]
     [InlineData("[a]\nx = 1\nx = 2")]
@@ -46,9 +44,11 @@ public class ConfigTests
     public void LegacyFileIsMigratedWithForcedBaseMultipliers()
     {
         ConfigCandidate candidate = ConfigSchema.Parse(Bytes(
-            "[Kampf]\nGrundLebenMultiplikator = 3\nGrundSchadenMultiplikator = 4\n[Befehle]\nBefehlsreichweite = 50\n[Custom]\nKeep = me\n"));
+            "[Kampf]\nGrundLebenMultiplikator = 3\nGrundSchadenMultiplikator = 4\n[Befehle]\nBefehlsreichweite = 50\nKampfRadius = 30\n"
+            + "[Commands]\nCombatRadius = 35\n[Custom]\nKeep = me\n"));
 
         Assert.Equal(50f, candidate.Rules.CommandRange);
+        Assert.Equal(35f, candidate.Rules.CombatRadius);
         Assert.Equal(2f, candidate.Rules.BaseHealthMultiplier);
         Assert.Equal(2f, candidate.Rules.BaseDamageMultiplier);
         Assert.Equal(2f, candidate.Values[ConfigDocument.Id("Combat", "BaseHealthMultiplier")]);

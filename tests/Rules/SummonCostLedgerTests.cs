@@ -6,7 +6,10 @@ namespace TrollCompanion.Tests;
 
 public class SummonCostLedgerTests
 {
-    private static readonly object Life = new object();
+    private static readonly object Life = NewLife();
+
+    // Equal tuples are still distinct instances, so only the exact object qualifies.
+    private static object NewLife() => Tuple.Create(7);
     private static readonly string Id = Guid.NewGuid().ToString("N");
 
     private static SummonCostLedger FailedCast(bool refund)
@@ -41,7 +44,7 @@ public class SummonCostLedgerTests
     {
         SummonCostLedger ledger = FailedCast(refundRequested);
 
-        Assert.True(ledger.TryConsume(Id, owner, sameLife ? Life : new object(), alive, out SummonCostLedger.Outcome outcome));
+        Assert.True(ledger.TryConsume(Id, owner, sameLife ? Life : NewLife(), alive, out SummonCostLedger.Outcome outcome));
         Assert.Equal((0f, 0f), (outcome.Eitr, outcome.Health));
         Assert.False(ledger.TryConsume(Id, 7, Life, true, out _));
     }

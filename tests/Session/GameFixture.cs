@@ -22,6 +22,7 @@ namespace TrollCompanion.Tests
         }
 
         public string Output => output.ToString();
+        public string BootLog { get; private set; }
         public void ClearOutput() => output.GetStringBuilder().Clear();
 
         public Session Start(string directory)
@@ -29,6 +30,7 @@ namespace TrollCompanion.Tests
             Session = new Session(directory);
             Session.Start();
             Session.Step(1f);
+            BootLog = Output;
             return Session;
         }
 
@@ -46,9 +48,9 @@ namespace TrollCompanion.Tests
             Session.Step(2f);
         }
 
-        public void Summon(float x, float z)
+        public void Summon(string point)
         {
-            Session.Run($"aim {x} 32 {z}");
+            Session.Run("aim " + point);
             Session.Run("attack");
             Session.Step(4f);
         }

@@ -33,15 +33,15 @@ namespace TrollCompanion.Tests
             foreach (var definition in Runtime.ConfigSchema.Definitions)
                 Assert.Contains(definition.Key + " = " + Runtime.ConfigDocument.Format(definition.Default), config);
             Assert.Contains("MigrationVersion = 1", config);
-            Assert.Contains("[Info] TrollCompanion loaded", game.Output);
-            Assert.Contains("Companion roster ready; old instances removed.", game.Output);
+            Assert.Contains("[Info] TrollCompanion loaded", game.BootLog);
+            Assert.Contains("Companion roster ready; old instances removed.", game.BootLog);
             Assert.True(game.Session.Roster().Count >= 2);
         }
 
         [Fact]
         public void InspectionRegistersBothVariantsAndLeavesTheWildTrollAlone()
         {
-            Assert.Contains("Asset inspection complete. Verified variants: Forest, Ashlands. Wild troll prefabs are unchanged.", game.Output);
+            Assert.Contains("Asset inspection complete. Verified variants: Forest, Ashlands. Wild troll prefabs are unchanged.", game.BootLog);
             foreach (string variant in new[] { "Forest", "Ashlands" })
             {
                 var prefab = ZNetScene.instance.GetPrefab("TrollCompanion_" + variant);
