@@ -35,6 +35,8 @@ public class CompanionHealthTests
         CompanionRecord record = new CompanionRecord { Health = 700f };
         Assert.True(CompanionHealth.HasValidBasis(record));
 
+        // Legacy health is only clamped (to the floor maximum 1); the later tuning change keeps the
+        // full bar and the star gain does not heal beyond it.
         CompanionHealth.Apply(record, 0.25f, 1f, 0);
         Assert.Equal((1f, 1f, 0), (record.Health, record.StoredMaxHealth, record.AppliedStars));
         CompanionHealth.Apply(record, 1200f, 1f, 2);

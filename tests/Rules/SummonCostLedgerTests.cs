@@ -6,11 +6,11 @@ namespace TrollCompanion.Tests;
 
 public class SummonCostLedgerTests
 {
+    private static readonly string Id = Guid.NewGuid().ToString("N");
     private static readonly object Life = NewLife();
 
-    // Equal tuples are still distinct instances, so only the exact object qualifies.
+    // Equal tuples are distinct instances, so only the exact object passed to Begin qualifies.
     private static object NewLife() => Tuple.Create(7);
-    private static readonly string Id = Guid.NewGuid().ToString("N");
 
     private static SummonCostLedger FailedCast(bool refund)
     {
