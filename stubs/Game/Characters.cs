@@ -366,6 +366,7 @@ public class Player : Humanoid
         m_teleportTimer += dt;
         if (m_teleportTimer < 2f) return;
         transform.position = m_teleportTargetPos;
+        m_nview.GetZDO().SetPosition(m_teleportTargetPos);
         m_teleporting = false;
     }
 

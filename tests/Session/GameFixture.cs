@@ -43,9 +43,13 @@ namespace TrollCompanion.Tests
         /// <summary>Recalls every companion and waits until their slots can be summoned again.</summary>
         public void RecallAll()
         {
+            foreach (Character other in Character.GetAllCharacters().Where(c => !c.IsPlayer() && !c.GetComponent<Gameplay.CompanionAgent>()))
+                ZNetScene.instance.Destroy(other.gameObject);
             Session.Step(1f);
             Session.Run("press Mouse2");
             Session.Step(2f);
+            Session.Player.AddEitr(1000f);
+            Session.Player.Heal(1000f);
         }
 
         public void Summon(string point)

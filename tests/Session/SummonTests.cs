@@ -37,7 +37,6 @@ namespace TrollCompanion.Tests
             Assert.Equal(1200f, companion.Character.GetMaxHealth());
             Assert.Equal(1200f, companion.Character.GetHealth());
             Assert.Equal(CompanionState.Active, game.Session.Roster().Single(r => r.Slot == 0).State);
-            Player.Heal(100f);
         }
 
         [Fact]
@@ -48,13 +47,14 @@ namespace TrollCompanion.Tests
             float eitr = Player.GetEitr();
             game.Summon("-10 32 0");
             Assert.Contains("[HUD] All companion slots are active, being recalled or recovering.", game.Output);
+            Assert.Equal(eitr, Player.GetEitr());
             game.RecallAll();
+            eitr = Player.GetEitr();
             game.Session.Run("move 38 32 0");
             game.Summon("50 27 0");
             Assert.Contains("The summon location is in water or too close to the water surface.", game.Output);
             game.Session.Run("move 0 32 0");
             Assert.Equal(eitr, Player.GetEitr());
-            Player.Heal(100f);
         }
 
         [Fact]
