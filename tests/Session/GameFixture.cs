@@ -43,6 +43,7 @@ namespace TrollCompanion.Tests
         /// <summary>Recalls every companion and waits until their slots can be summoned again.</summary>
         public void RecallAll()
         {
+            if (Session.Panel()[0] != "panel closed") Session.Run("press Escape");
             foreach (Character other in Character.GetAllCharacters().Where(c => !c.IsPlayer() && !c.GetComponent<Gameplay.CompanionAgent>()))
                 ZNetScene.instance.Destroy(other.gameObject);
             Session.Step(1f);
