@@ -20,6 +20,7 @@ namespace TrollCompanion.Example
             GameObject forest = Creature("Troll", Character.Faction.ForestMonsters, 600f, 4f, Club("TrollClub_Log_Swing", "swing_h", 50f), Club("TrollClub_Log_Slam", "swing_v", 70f), Thrower("TrollThrow_Stone"));
             forest.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = hide });
             GameObject ashlands = Creature("Troll_Ashlands", Character.Faction.Demon, 900f, 4f, Club("AshTrollClub_Swing", "swing_h", 80f), Club("AshTrollClub_Slam", "swing_v", 90f));
+            ashlands.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = hide });
             ashlands.AddComponent<CharacterTimedDestruction>();
             var arrival = Prefab("staff_troll_projectile", typeof(Projectile), typeof(SpawnAbility));
             SpawnAbility spawn = arrival.GetComponent<SpawnAbility>();

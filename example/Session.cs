@@ -142,7 +142,7 @@ namespace TrollCompanion.Example
             Player.EquipItem(item);
         }
 
-        private void Spawn(string prefab, Vector3 position)
+        public string Spawn(string prefab, Vector3 position)
         {
             GameObject source = ZNetScene.instance.GetPrefab(prefab) ?? throw new ArgumentException("unknown prefab " + prefab);
             counters[prefab] = counters.TryGetValue(prefab, out int count) ? count + 1 : 1;
@@ -151,6 +151,7 @@ namespace TrollCompanion.Example
             go.GetComponent<Piece>()?.SetCreator(Player.GetPlayerID());
             spawned[label] = go;
             Console.Out.WriteLine("spawned " + label);
+            return label;
         }
 
         /// <summary>player, companionN (slot N) or a spawned label.</summary>
@@ -166,7 +167,7 @@ namespace TrollCompanion.Example
             int index = int.Parse(slot, Invariant) - 1;
             CompanionRecord record = Roster().FirstOrDefault(r => r.Slot == index);
             return CompanionAgent.All.FirstOrDefault(a => a && record != null && a.CompanionId == record.Id && !a.IsRemoving)
-                ?? throw new ArgumentException("no live companion " + slot);
+                ?? throw new ArgumentException("no live companion " + slot + " (" + string.Join(", ", Roster().Select(r => r.Slot + ":" + r.State)) + ")");
         }
 
         private void Hit(string attacker, string target, float amount, string type)

@@ -46,6 +46,7 @@ namespace TrollCompanion.Tests
             if (Session.Panel()[0] != "panel closed") Session.Run("press Escape");
             foreach (Character other in Character.GetAllCharacters().Where(c => !c.IsPlayer() && !c.GetComponent<Gameplay.CompanionAgent>()))
                 ZNetScene.instance.Destroy(other.gameObject);
+            Session.Run("move 0 32 0");
             Session.Step(1f);
             Session.Run("press Mouse2");
             Session.Step(2f);

@@ -18,7 +18,6 @@ namespace TrollCompanion.Tests
         {
             this.game = game;
             game.RecallAll();
-            game.Session.Run("move 0 32 0");
             game.Summon("10 32 0");
             game.ClearOutput();
         }
