@@ -18,6 +18,8 @@ namespace TrollCompanion.Example
     public sealed class Session
     {
         public const long WorldId = 42;
+        /// <summary>The local player's character id, the same on every start as a saved character's.</summary>
+        public const long PlayerId = 1001;
         private const float Frame = 0.02f;
         private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
         private readonly Dictionary<string, GameObject> spawned = new Dictionary<string, GameObject>();
@@ -55,7 +57,7 @@ namespace TrollCompanion.Example
             camera = new GameObject("Main Camera").AddComponent<Camera>();
             GameWorld.BuildWorld();
             var player = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), new Vector3(0f, 32f, 0f), Quaternion.identity).GetComponent<Player>();
-            player.SetPlayerID(Math.Abs(Guid.NewGuid().GetHashCode()) + 1L, "Host");
+            player.SetPlayerID(PlayerId, "Host");
             Player.m_localPlayer = player;
             Step(Frame);
             Equip("TrollStaff");
