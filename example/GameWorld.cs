@@ -8,12 +8,15 @@ namespace TrollCompanion.Example
     internal static class GameWorld
     {
         private static GameObject container;
+        private static bool builtWithSpawnAbility;
         internal static readonly List<GameObject> Prefabs = new List<GameObject>();
 
         /// <summary>Builds the game's prefabs once per process, under an inactive parent as the game keeps them.</summary>
         internal static void BuildPrefabs(bool withSpawnAbility = true)
         {
-            if (container) return;
+            if (container && builtWithSpawnAbility == withSpawnAbility) return;
+            if (container) { UnityEngine.Object.DestroyImmediate(container); Prefabs.Clear(); }
+            builtWithSpawnAbility = withSpawnAbility;
             container = new GameObject("_GamePrefabs");
             container.SetActive(false);
             GameObject hide = Item("TrollHide", "Troll hide", null);

@@ -18,11 +18,25 @@ namespace TrollCompanion.Tests
         public GameFixture()
         {
             Console.SetOut(TextWriter.Synchronized(output));
-            Session = Start(Path.Combine(Path.GetTempPath(), "trollcompanion-tests-" + Guid.NewGuid().ToString("N")));
+            // The game first offers a staff whose projectile has no SpawnAbility: the inspection fails
+            // and is retried with the game's own prefabs on the next start.
+            Session = new Session(Fresh());
+            Session.Start(withSpawnAbility: false);
+            Gameplay.PrefabCatalog.CanUseVariant("Ashlands", out string reason);
+            InspectionFailure = reason;
+            Session.Step(1f);
+            Summon("10 32 0");
+            FailedBootLog = Output;
+            Session.Stop();
+            ClearOutput();
+            Session = Start(Fresh());
         }
 
         public string Output => output.ToString();
         public string BootLog { get; private set; }
+        public string FailedBootLog { get; }
+        public string InspectionFailure { get; }
+        private static string Fresh() => Path.Combine(Path.GetTempPath(), "trollcompanion-tests-" + Guid.NewGuid().ToString("N"));
         public void ClearOutput() => output.GetStringBuilder().Clear();
 
         public Session Start(string directory)

@@ -39,6 +39,14 @@ namespace TrollCompanion.Tests
         }
 
         [Fact]
+        public void AStaffProjectileWithoutSpawnAbilityLeavesSummoningUnavailable()
+        {
+            Assert.Equal("Arrival effects are not verified. See LogOutput.log.", game.InspectionFailure);
+            Assert.Contains("The native Trollstaff arrival has no direct SpawnAbility.", game.FailedBootLog);
+            Assert.Contains("[HUD] TrollCompanion: Arrival effects are not verified. See LogOutput.log.", game.FailedBootLog);
+        }
+
+        [Fact]
         public void InspectionRegistersBothVariantsAndLeavesTheWildTrollAlone()
         {
             Assert.Contains("Asset inspection complete. Verified variants: Forest, Ashlands. Wild troll prefabs are unchanged.", game.BootLog);
