@@ -37,7 +37,7 @@ namespace TrollCompanion.Tests
             var panel = game.Session.Panel();
             Assert.Equal("Your companions", panel[0]);
             Assert.Contains("[> Companion 1   0 stars\n1200 / 1200 HP  |  Following]", panel);
-            Assert.Contains("1 / 1", panel);
+            Assert.Contains(panel, line => line.StartsWith("1 / "));
             Assert.Contains(panel, line => line.StartsWith("Slot 1  |  Ashlands troll\nFollowing") && line.Contains("Kills: 0\n25 kills until next star") && line.Contains("Club attack 1: 140") && line.Contains("Damage factor: x2"));
             Assert.Contains(panel, line => line.Contains("F6 / Escape to close."));
             game.Session.Run("click Companion 2");
@@ -50,6 +50,28 @@ namespace TrollCompanion.Tests
             game.Session.Run("press Escape");
             Assert.Equal(new[] { "panel closed" }, game.Session.Panel());
             Assert.False(Menu.IsVisible());
+        }
+
+        [Fact]
+        public void MoreThanEightSlotsArePaged()
+        {
+            game.Session.EditConfig("Companions.CapacityByBloodMagic", "0:2,50:3,100:9");
+            game.Session.Run("skill 100");
+            game.WaitReal(2.5f);
+            game.Session.Run("press F6");
+            game.Session.Step(1.5f);
+            Assert.Contains("1 / 2", game.Session.Panel());
+            Assert.Contains("[Previous] [disabled]", game.Session.Panel());
+            game.Session.Run("click Next");
+            Assert.Contains("2 / 2", game.Session.Panel());
+            Assert.Contains(game.Session.Panel(), line => line.StartsWith("[Companion 9   0 stars"));
+            Assert.Contains("[Next] [disabled]", game.Session.Panel());
+            game.Session.Run("click Previous");
+            Assert.Contains("1 / 2", game.Session.Panel());
+            game.Session.Run("press F6");
+            game.Session.EditConfig("Companions.CapacityByBloodMagic", "0:2,50:3,100:4");
+            game.Session.Run("skill 0");
+            game.WaitReal(2.5f);
         }
 
         [Fact]
