@@ -52,8 +52,7 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public ManualLogSource(string sourceName) { }
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
@@ -77,11 +76,10 @@ namespace BepInEx.Configuration
         public ConfigDefinition Definition { get; }
         public string Description { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
 
         protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type type, object defaultValue, string description)
         {
-            ConfigFile = file; Definition = definition; SettingType = type; DefaultValue = defaultValue; Description = description;
+            ConfigFile = file; Definition = definition; SettingType = type; Description = description;
             boxed = defaultValue;
         }
 

@@ -224,8 +224,8 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character
 {
-    [Serializable] public class ItemSet { public string m_name = ""; public GameObject[] m_items = Array.Empty<GameObject>(); }
-    [Serializable] public class RandomItem { public GameObject m_prefab; public float m_chance = 0.5f; }
+    [Serializable] public class ItemSet { public GameObject[] m_items = Array.Empty<GameObject>(); }
+    [Serializable] public class RandomItem { public GameObject m_prefab; }
 
     public GameObject[] m_defaultItems = Array.Empty<GameObject>();
     public GameObject[] m_randomWeapon = Array.Empty<GameObject>();
@@ -477,7 +477,7 @@ public class LevelEffects : MonoBehaviour
 
 public class CharacterDrop : MonoBehaviour
 {
-    [Serializable] public class Drop { public GameObject m_prefab; public int m_amountMin = 1, m_amountMax = 1; }
+    [Serializable] public class Drop { public GameObject m_prefab; public int m_amountMax = 1; }
     public List<Drop> m_drops = new List<Drop>();
     [NonSerialized] private bool m_dropsEnabled = true;
 

@@ -31,7 +31,7 @@ public class ItemDrop : MonoBehaviour
             public float m_attackForce, m_backstabBonus = 1f, m_attackStatusEffectChance = 1f, m_aiAttackInterval = 2f;
             public StatusEffect m_attackStatusEffect, m_equipStatusEffect, m_setStatusEffect;
             public GameObject m_spawnOnHit, m_spawnOnHitTerrain;
-            public EffectList m_hitEffects = new EffectList(), m_triggerEffect = new EffectList();
+            public EffectList m_hitEffects = new EffectList();
         }
 
         public SharedData m_shared = new SharedData();
@@ -74,7 +74,7 @@ public class Attack
     public bool m_hitFriendly = true;
     public GameObject m_attackProjectile, m_spawnOnTrigger, m_spawnOnHit;
     public int m_projectiles = 1, m_projectileBursts = 1;
-    public EffectList m_hitEffects = new EffectList(), m_triggerEffect = new EffectList();
+    public EffectList m_hitEffects = new EffectList();
     [NonSerialized] private Humanoid m_character;
     [NonSerialized] private ItemDrop.ItemData m_weapon;
     [NonSerialized] private Character m_target;

@@ -328,5 +328,4 @@ public sealed class ZSyncAnimation : MonoBehaviour
 {
     private readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
     public void SetBool(string name, bool value) => bools[name] = value;
-    public bool GetBool(string name) => bools.TryGetValue(name, out bool value) && value;
 }

@@ -114,9 +114,6 @@ namespace Jotunn.Managers
         /// <summary>Host-facing: the game's prefabs exist now.</summary>
         public static void RaiseVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
 
-        /// <summary>Host-facing: forgets the registered prefabs, as a game restart does.</summary>
-        public static void Reset() { Instance.prefabs.Clear(); Instance.container = null; }
-
         private Transform Container()
         {
             if (!container) { container = new GameObject("_JotunnPrefabs"); container.SetActive(false); }

@@ -32,7 +32,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !this;
         public override int GetHashCode() => id;
 
-        public static T Instantiate<T>(T original) where T : Object => Engine.Clone(original, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => Engine.Clone(original, position, rotation);
         public static T Instantiate<T>(T original, Transform parent) where T : Object
@@ -51,7 +50,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public GameObject gameObject => this;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -81,7 +79,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -118,8 +115,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => parentValue; set => SetParent(value); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         /// <summary>World position; a child keeps its offset from its parent (rotation and scale are not composed).</summary>
         public Vector3 position
@@ -412,14 +407,5 @@ namespace UnityEngine
 
         private static Behaviour[] Live() => gameObjects.Where(go => go.activeInHierarchy).SelectMany(go => go.components.OfType<Behaviour>()).ToArray();
         private static bool Runs(Behaviour behaviour) => !behaviour.destroyed && behaviour.enabled && behaviour.gameObject.activeInHierarchy && awakened.Contains(behaviour);
-
-        /// <summary>Destroys every object and resets the clock, as when the player quits to the desktop.</summary>
-        public static void Reset()
-        {
-            foreach (GameObject go in gameObjects.Where(go => go.transform.parent == null).ToArray()) DestroyNow(go);
-            destroyQueue.Clear();
-            coroutines.Clear();
-            Input.EndFrame();
-        }
     }
 }

@@ -157,7 +157,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled = true;
         public Material material;
         public Material[] sharedMaterials = Array.Empty<Material>();
     }
@@ -170,7 +169,6 @@ namespace UnityEngine
         public Color startColor, endColor;
         public int positionCount { get => positions.Length; set => Array.Resize(ref positions, value); }
         public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public Vector3 GetPosition(int index) => positions[index];
     }
 
     public sealed class Sprite : Object { }
