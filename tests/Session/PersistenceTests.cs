@@ -35,6 +35,7 @@ namespace TrollCompanion.Tests
             game.Session.Run("hit player companion1 250");
             float health = game.Session.Companion("1").Character.GetHealth();
             game.Session.Run("quit");
+            Assert.DoesNotContain(HarmonyLib.Harmony.GetAllPatchedMethods(), method => HarmonyLib.Harmony.GetPatchInfo(method).Owners.Contains(Plugin.PluginGuid));
             Assert.Equal(health, game.Session.Roster().Single(r => r.Slot == 0).Health);
             game.Start(game.Session.DataDir);
             Assert.Empty(Directory.GetFiles(game.Session.ConfigPath, "*.bak"));
