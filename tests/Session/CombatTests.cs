@@ -31,6 +31,11 @@ namespace TrollCompanion.Tests
             float skill = game.Session.Player.GetSkillLevel(Skills.SkillType.BloodMagic);
             long kills = Companion.Kills, nearKills = near.Kills;
             string victim = Spawn("Brute", 0f, -20f);
+            Character boar = Live(Spawn("Boar", 0f, -25f));
+            Assert.True(CompanionAgent.IsEligibleEnemy(Companion.Character, Live(victim)));
+            Assert.False(CompanionAgent.IsEligibleEnemy(Companion.Character, game.Session.Player));
+            Assert.False(CompanionAgent.IsEligibleEnemy(Companion.Character, boar));
+            Assert.False(CompanionAgent.IsEligibleEnemy(Companion.Character, near.Character));
             game.Session.Run("hit companion1 " + victim + " 500");
             game.Session.Step(1f);
             Assert.DoesNotContain(game.Session.Status(), line => line.StartsWith(victim + " "));
