@@ -562,9 +562,7 @@ namespace TrollCompanion.Gameplay
         /// Saves the outer context and clears it first, so a nested or unrelated damage RPC never
         /// sees a frame meant for another hit. The finalizer restores it even if the RPC throws.
         /// </summary>
-        // Runs after the protection prefix, whose __args write-back would otherwise put the
-        // original hit back in place of the clone tagged below.
-        [HarmonyPriority(Priority.Low)]
+        [HarmonyPriority(Priority.Low)] // After the protection prefix, whose __args write-back would put the untagged hit back.
         private static void Prefix(Character __instance, ref HitData hit, out CompanionCombatContext.ScopeState __state)
         {
             __state = new CompanionCombatContext.ScopeState { Previous = CompanionCombatContext.Current };

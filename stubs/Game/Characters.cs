@@ -440,12 +440,14 @@ public class Tameable : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDeath() { if (m_nview.IsValid()) m_nview.GetZDO().Set("follow", 0L); }
 
-    /// <summary>A command toggles following the commanding player.</summary>
+    /// <summary>A command toggles following the commanding player, who is saved for a reload.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Command(Humanoid user, bool message = true)
     {
-        if (!m_commandable || !m_monsterAI) return;
-        m_monsterAI.SetFollowTarget(m_monsterAI.GetFollowTarget() == user.gameObject ? null : user.gameObject);
+        if (!m_commandable || !m_monsterAI || !m_nview.IsValid()) return;
+        bool follow = m_monsterAI.GetFollowTarget() != user.gameObject;
+        m_monsterAI.SetFollowTarget(follow ? user.gameObject : null);
+        m_nview.GetZDO().Set("follow", follow && user is Player player ? player.GetPlayerID() : 0L);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -182,6 +182,7 @@ namespace Jotunn.Managers
         public static bool InputBlocked => blocks > 0;
         public Font AveriaSerif { get; } = new Font { name = "AveriaSerif" };
 
+        /// <summary>The host shows its GUI.</summary>
         public static bool IsHeadless() => false;
 
         /// <summary>Host-facing: creates the front canvas of the given size.</summary>
