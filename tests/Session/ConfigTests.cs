@@ -23,7 +23,7 @@ namespace TrollCompanion.Tests
         private void Edit(params string[] lines)
         {
             foreach (string line in lines) game.Session.EditConfig(line.Split(' ')[0], line.Split(' ')[1]);
-            game.WaitReal(1.6f);
+            game.WaitReal(2.5f);
         }
 
         [Fact]
