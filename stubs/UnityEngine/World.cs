@@ -144,15 +144,14 @@ namespace UnityEngine
 
     public sealed class Shader : Object
     {
-        private static readonly string[] Known = { "Sprites/Default", "Unlit/Color", "Standard" };
+        private static readonly string[] Known = { "Sprites/Default", "Unlit/Color" };
         public static Shader Find(string name) => Known.Contains(name) ? new Shader { name = name } : null;
     }
 
     public sealed class Material : Object
     {
-        public Shader shader;
         public Color color = Color.white;
-        public Material(Shader shader) { this.shader = shader; name = shader.name; }
+        public Material(Shader shader) { name = shader.name; }
     }
 
     public class Renderer : Component
