@@ -56,6 +56,12 @@ namespace TrollCompanion.Example
             GUIManager.CreateCanvas(1920f, 1080f);
             camera = new GameObject("Main Camera").AddComponent<Camera>();
             GameWorld.BuildWorld();
+            SpawnPlayer();
+        }
+
+        /// <summary>The local player at the start point, with his character id and the Trollstaff equipped.</summary>
+        private void SpawnPlayer()
+        {
             var player = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), new Vector3(0f, 32f, 0f), Quaternion.identity).GetComponent<Player>();
             player.SetPlayerID(PlayerId, "Host");
             Player.m_localPlayer = player;
@@ -77,13 +83,19 @@ namespace TrollCompanion.Example
             spawned.Clear(); counters.Clear();
         }
 
-        /// <summary>Runs the game for the time given; with RealTime each frame also waits its 20 ms.</summary>
+        /// <summary>Runs the game for the time given; with RealTime each frame also waits its 20 ms.
+        /// As the game does, a local player who is gone is spawned again while the network session runs.</summary>
         public void Step(float seconds)
         {
             for (float run = 0f; run < seconds - 1e-4f; run += Frame)
             {
                 Engine.Step(Frame);
                 if (RealTime) Thread.Sleep(20);
+                if (plugin && ZNetScene.instance && !Player.m_localPlayer)
+                {
+                    SpawnPlayer();
+                    Console.Out.WriteLine("player respawned");
+                }
             }
         }
 
