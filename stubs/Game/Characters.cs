@@ -31,7 +31,7 @@ public class HitData
     }
 
     public DamageTypes m_damage;
-    public Vector3 m_point, m_dir;
+    public Vector3 m_point;
     public short m_weakSpot = -1;
     public ZDOID m_attacker = ZDOID.None;
 

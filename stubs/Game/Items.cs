@@ -147,7 +147,7 @@ public class Attack
         Character target = m_target;
         if (!target || target.IsDead() || Vector3.Distance(target.transform.position, m_character.transform.position) > m_attackRange + 0.5f) return;
         if (!m_hitFriendly && !BaseAI.IsEnemy(m_character, target)) return;
-        var hit = new HitData { m_damage = m_weapon.GetDamage(), m_point = target.transform.position, m_dir = (target.transform.position - m_character.transform.position).normalized };
+        var hit = new HitData { m_damage = m_weapon.GetDamage(), m_point = target.transform.position };
         hit.m_damage.Modify(m_damageMultiplier * GetLevelDamageFactor());
         hit.SetAttacker(m_character);
         target.Damage(hit);

@@ -324,8 +324,8 @@ public sealed class ZoneSystem : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 }
 
+/// <summary>Animation sync; nothing is animated in this host, so its parameters go nowhere.</summary>
 public sealed class ZSyncAnimation : MonoBehaviour
 {
-    private readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
-    public void SetBool(string name, bool value) => bools[name] = value;
+    public void SetBool(string name, bool value) { }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using TrollCompanion.Example;
 using Xunit;
 
@@ -51,7 +50,9 @@ namespace TrollCompanion.Tests
         /// <summary>Runs the game while the real clock advances, for the parts that read it.</summary>
         public void WaitReal(float seconds)
         {
-            for (int frame = 0; frame < seconds * 50; frame++) { Session.Step(0.02f); Thread.Sleep(20); }
+            Session.RealTime = true;
+            Session.Step(seconds);
+            Session.RealTime = false;
         }
 
         /// <summary>Recalls every companion and waits until their slots can be summoned again.</summary>
