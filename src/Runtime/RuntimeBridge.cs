@@ -1737,7 +1737,7 @@ namespace TrollCompanion.Runtime
         {
             if (!pendingRecalls.ContainsKey(lease.Token)) return;
             if (fallback) Log.LogWarning("Recall without a health confirmation; preserving a conservative health value for companion " + lease.Id + ".");
-            bool applied = false, died = false;
+            bool applied = false, died = false, retry = false;
             double cooldown = Progression.DeathCooldown(Skill(lease.Owner), Rules.DeathCooldownStart, Rules.DeathCooldownMinimum);
             bool committed = Commit(data =>
             {
@@ -1765,8 +1765,8 @@ namespace TrollCompanion.Runtime
                         snapshot.SampleSequence > record.AppliedHealthSequence))
                     {
                         // A rejected snapshot that is newer than stored data leaves the record
-                        // recalling, so it is retried rather than lost.
-                        return;
+                        // recalling and keeps its lease, so it is retried rather than lost.
+                        retry = true; return;
                     }
                     applied = true; return;
                 }
@@ -1775,6 +1775,7 @@ namespace TrollCompanion.Runtime
                 died = RosterOperations.TryRecordDeath(record, lease.Generation, DateTime.UtcNow, cooldown);
                 applied = died;
             });
+            if (committed && retry) return;
             pendingRecalls.Remove(lease.Token);
             if (!committed) RetireRecallInstance(lease);
             else if (applied)
