@@ -28,12 +28,12 @@ namespace TrollCompanion.Gameplay
         /// depends on some other code raising it. Nothing below acts on orders or combat until it
         /// is raised.
         /// </summary>
-        public bool Authorized => Initialized && (bool)View && View.IsValid() && View.GetZDO().GetBool("tc_authorized", false);
+        public bool Authorized => Initialized && View && View.IsValid() && View.GetZDO().GetBool("tc_authorized", false);
         public bool IsRemoving
         {
             // Treated as removing if the local flag is set or the ZDO is marked retired, so a
             // retire seen from any peer stops all behavior here.
-            get => _isRemoving || ((bool)View && View.IsValid() && View.GetZDO().GetBool("tc_retired", false));
+            get => _isRemoving || (View && View.IsValid() && View.GetZDO().GetBool("tc_retired", false));
             set => _isRemoving = value;
         }
         public float BaseHealthSnapshot;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
+using TrollCompanion.Runtime;
 using UnityEngine;
 
 namespace TrollCompanion.Gameplay;
@@ -49,7 +50,7 @@ namespace TrollCompanion.Gameplay;
         // filtered.
         if (!TryCompanionAttacker(hit, out bool canDealDamage)) return true;
         if (!canDealDamage) return false;
-        var rules = TrollCompanion.Runtime.RuntimeBridge.Rules;
+        var rules = RuntimeBridge.Rules;
         if (victim is Character character)
         {
             // Companions never damage other companions, whatever the protection rules say.
@@ -202,7 +203,7 @@ internal static class CompanionDropsPatch
         var agent = __instance.GetComponentInParent<CompanionAgent>();
         // Drops happen only for an authorized companion that is not being removed and when the
         // DeathDrops rule is on; otherwise an empty list replaces the native result.
-        if (!agent || (agent.Authorized && !agent.IsRemoving && TrollCompanion.Runtime.RuntimeBridge.Rules.DeathDrops)) return true;
+        if (!agent || (agent.Authorized && !agent.IsRemoving && RuntimeBridge.Rules.DeathDrops)) return true;
         __result = new List<KeyValuePair<GameObject, int>>();
         return false;
     }

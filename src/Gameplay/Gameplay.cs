@@ -114,7 +114,7 @@ namespace TrollCompanion.Gameplay
         private static string selected = "";
         private static float nextRender;
         private static GameObject window;
-        private static readonly UnityEngine.UI.Button[] rows = new UnityEngine.UI.Button[PageSize];
+        private static readonly Button[] rows = new Button[PageSize];
         private static Text heading, details, footer, pageLabel;
         private static Button recall, previous, next;
         public static void Initialize() { initialized = !GUIManager.IsHeadless(); }

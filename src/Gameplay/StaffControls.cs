@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
@@ -148,12 +149,12 @@ public static class StaffControls
         var local = Player.m_localPlayer;
         // The values are copied to an array because entries are removed from PendingCasts inside
         // the loop.
-        foreach (var cast in System.Linq.Enumerable.ToArray(PendingCasts.Values))
+        foreach (var cast in PendingCasts.Values.ToArray())
         {
             var player = cast.Player!;
             // A cast is owned only while the same local Player object with the same player id is
             // still present.
-            var owned = (bool)local && ReferenceEquals(local, cast.Player) && local.GetPlayerID() == cast.Owner;
+            var owned = local && ReferenceEquals(local, cast.Player) && local.GetPlayerID() == cast.Owner;
             var alive = owned && !player.IsDead() && player.GetHealth() > 0f;
             // When the player is not owned, owner 0 is passed.
             if (Costs.TryConsume(cast.Id, owned ? cast.Owner : 0L, local, alive, out var outcome))
@@ -265,7 +266,7 @@ public static class StaffControls
         // from the player, not from the camera, rejects the aim. A third-person camera sits behind
         // the player.
         var hits = Physics.RaycastAll(origin, direction, range + 10f, AimMask, QueryTriggerInteraction.Ignore);
-        foreach (var hit in System.Linq.Enumerable.OrderBy(hits, entry => entry.distance))
+        foreach (var hit in hits.OrderBy(entry => entry.distance))
         {
             var hitCharacter = hit.collider.GetComponentInParent<Character>();
             // The caster's own colliders are skipped. The first other hit, whether a character or

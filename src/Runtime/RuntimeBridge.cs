@@ -1638,7 +1638,7 @@ namespace TrollCompanion.Runtime
                 if (agent)
                 {
                     agent.IsRemoving = true;
-                    if (agent.AI) ((BaseAI)agent.AI).StopMoving();
+                    if (agent.AI) agent.AI.StopMoving();
                 }
                 CharacterDrop drops = go.GetComponent<CharacterDrop>();
                 if (drops) drops.SetDropsEnabled(false);
