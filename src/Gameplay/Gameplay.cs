@@ -400,11 +400,11 @@ namespace TrollCompanion.Gameplay
                 var nextText = selectedEntry.NextStar < 0 ? "Maximum available star level"
                     : Math.Max(0L, selectedEntry.NextStar - selectedEntry.Kills) + " kills until "
                         + "next star (" + selectedEntry.NextStar + " total)";
-                // Recovery counts down without new packets: server ticks to ReadyAt (10,000,000
-                // ticks per second) minus local time elapsed since the snapshot arrived. Example:
-                // 45 s left at receipt, 12 s later shows 33 s.
+                // Recovery counts down without new packets: server ticks to ReadyAt minus local
+                // time elapsed since the snapshot arrived. Example: 45 s left at receipt, 12 s
+                // later shows 33 s.
                 double readyRemaining = Math.Max(0,
-                    (selectedEntry.ReadyAtTicks - snapshot.ServerUtcTicks) / 10000000.0
+                    (selectedEntry.ReadyAtTicks - snapshot.ServerUtcTicks) / (double)TimeSpan.TicksPerSecond
                     - (Time.unscaledTime - snapshot.ReceivedAt));
                 var damage = selectedEntry.StatsPending ? "Stats update pending"
                     : selectedEntry.Damage + "\nDamage factor: x"
