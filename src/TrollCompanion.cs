@@ -46,8 +46,8 @@ namespace TrollCompanion
 
         private void OnDestroy()
         {
-            // Shutdown runs before DisposeSettings, presumably so the bridge stops using the
-            // settings before they are released; the order is kept as written.
+            // Shutdown runs before DisposeSettings so the bridge stops using the settings before
+            // they are released.
             Runtime.RuntimeBridge.Shutdown();
             Gameplay.CompanionPanel.Shutdown();
             Runtime.RuntimeBridge.DisposeSettings();

@@ -24,9 +24,9 @@ namespace TrollCompanion.Gameplay
         public int Generation { get; private set; }
         public bool Initialized { get; private set; }
         /// <summary>
-        /// Authorized is read from the shared ZDO flag, which Initialize sets to false, so control
-        /// depends on some other code raising it. Nothing below acts on orders or combat until it
-        /// is raised.
+        /// Authorized is read from the shared ZDO flag, which Initialize sets to false and the
+        /// server's authorize action raises once the summon is saved. Nothing below acts on orders
+        /// or combat until it is raised.
         /// </summary>
         public bool Authorized => Initialized && View && View.IsValid() && View.GetZDO().GetBool("tc_authorized", false);
         public bool IsRemoving
